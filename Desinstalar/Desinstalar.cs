@@ -39,8 +39,7 @@ internal static class Desinstalar {
             return Borrar(args[1]);
         }
 
-        string carpetaActual  = AppDomain.CurrentDomain.BaseDirectory;
-        string noModificar    = carpetaActual.TrimEnd('\\');
+        string instalacion = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
 
         if (!silencioso && MessageBox.Show(
                 "¿Seguro que quieres desinstalar TerraMon Online?\n\n"
@@ -54,7 +53,7 @@ internal static class Desinstalar {
         string copia = Path.Combine(Path.GetTempPath(), "TerraMon-desinstalar.exe");
         try {
             File.Copy(Application.ExecutablePath, copia, true);
-            var inicio = new ProcessStartInfo(copia, "/dir \"" + noModificar + "\""
+            var inicio = new ProcessStartInfo(copia, "/dir \"" + instalacion + "\""
                 + (silencioso ? " /silencioso" : "")) {
                 UseShellExecute  = false,
                 WorkingDirectory = Path.GetTempPath()
@@ -62,7 +61,7 @@ internal static class Desinstalar {
             Process.Start(inicio);
         } catch {
             // Si la copia falla (poco probable), al menos se borra desde aquí.
-            return Borrar(noModificar);
+            return Borrar(instalacion);
         }
         return 0;
     }
